@@ -31,9 +31,25 @@ namespace A3ModUploader
 
     internal class Program
     {
+        public static void Main(string[] args)
+        {
+            if (args.Length > 0 && args[0] == "setup")
+            {
+                setup();
+                return;
+            }
+
+            SP.Init(@"../etc/config.cfg"); //creates parameters from the config file
+            string filepath = SP.value("downloadpath") + @"/" + SP.value("loadfile");
+            List<mod> mods = File.ReadAllLines(filepath).Select(l => new mod()).ToList(); //one entry for each line of the mod list
+            GetModData(new StreamReader(filepath), mods);
+            createModline(mods);
+            uploadMods(mods);
+        }
+
         public static void setup()
         {
-            SP.Init(@"..\etc\config.cfg"); //creates parameters from the config file
+            SP.Init(@"../etc/config.cfg"); //creates parameters from the config file
 
             SP.UpdateValue("uploadedmods", @""""); //reset the average mod link list
             SP.UpdateValue("downloadpath", @"C:/download");
@@ -94,7 +110,7 @@ namespace A3ModUploader
         
         public static void createModline(List<mod> mods)
         {
-            StreamWriter writer = new StreamWriter(@""+SP.value("downloadpath")+@"\"+SP.value("conffile"));
+            StreamWriter writer = new StreamWriter(@""+SP.value("downloadpath")+@"/"+SP.value("conffile"));
 
             var data = @"host="""+SP.value("host")+@"""
 dir="".""
@@ -104,7 +120,7 @@ port="""+SP.value("port")+@"""" +
 
 class Mods {";
 
-            string filepath = SP.value("downloadpath") + @"\" + SP.value("loadfile");
+            string filepath = SP.value("downloadpath") + @"/" + SP.value("loadfile");
 
             FileInfo file = new FileInfo(filepath);
             StreamReader reader = file.OpenText();
@@ -129,7 +145,7 @@ class Mods {";
 
                 if (str.Length > SP.valueToInt("maxlen"))
                 {
-                    t = t.Substring(0, SP.valueToInt("maxlen") - 3) + "...";
+                    t = t.Substring(0, Math.Min(t.Length, SP.valueToInt("maxlen") - 3)) + "...";
                 }
 
                 data += @"
@@ -157,6 +173,8 @@ class Mods {";
             var FileNames = new List<string>();
             for (int i = 0; i < mods.Count; i++)
             {
+                if (mods[i].name == null)
+                    continue;
                 string t = mods[i].name;
                 while (t.Length > SP.valueToInt("maxlen"))
                 {
@@ -171,7 +189,7 @@ class Mods {";
 
                 if (mods[i].name.Length > SP.valueToInt("maxlen"))
                 {
-                    t = t.Substring(0, SP.valueToInt("maxlen") - 3) + "...";
+                    t = t.Substring(0, Math.Min(t.Length, SP.valueToInt("maxlen") - 3)) + "...";
                 }
 
                 Console.WriteLine("Uploading your files to " + fc.host + @"/" + t + ".");
@@ -200,9 +218,9 @@ class Mods {";
             using (var cl = new FtpClient(fc.host, fc.user, fc.pass))
             {
                 cl.AutoConnect();
-                IEnumerable<FtpResult> enumerateFiles = cl.UploadDirectory(SP.value("link") + @"\addons", ParentFolderpath + "/addons");
+                IEnumerable<FtpResult> enumerateFiles = cl.UploadDirectory(SP.value("link") + @"/addons", ParentFolderpath + "/addons");
                 result.AddRange(enumerateFiles.Select(f => f.Name));
-                IEnumerable<FtpResult> enumerateKeys = cl.UploadDirectory(SP.value("link") + @"\keys", ParentFolderpath + "/keys");
+                IEnumerable<FtpResult> enumerateKeys = cl.UploadDirectory(SP.value("link") + @"/keys", ParentFolderpath + "/keys");
                 result.AddRange(enumerateKeys.Select(f => f.Name));
             }
             return result;
