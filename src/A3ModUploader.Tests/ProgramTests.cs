@@ -39,7 +39,7 @@ namespace A3ModUploader.Tests
             Program.Main(new[] { "setup" });
             string[] lines = File.ReadAllLines(Path.Combine(dir, "etc", "config.cfg"));
             Assert.Contains("host=203.0.113.9", lines);
-            Assert.Contains("port=pass", lines);
+            Assert.Contains("port=21", lines);
             Assert.Contains("maxlen=10", lines);
         }
 
@@ -67,6 +67,8 @@ namespace A3ModUploader.Tests
         public void RunUploadsEachModAndTheModConfig()
         {
             string dir = makeFolder("@CBA_A3\n\n@a_long_mod_name\n");
+            SP.Init("../etc/config.cfg");
+            SP.UpdateValue("loadfile", dir + "/modlist.txt"); //an absolute loadfile, as setup stores one
             string root = Path.Combine(dir, "ftp");
             Directory.CreateDirectory(root + basedir);
             var server = Process.Start("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p 21 -w -u obvafen -P secret -d " + root);

@@ -40,7 +40,7 @@ namespace A3ModUploader
             }
 
             SP.Init(@"../etc/config.cfg"); //creates parameters from the config file
-            string filepath = SP.value("downloadpath") + @"/" + SP.value("loadfile");
+            string filepath = Path.Combine(SP.value("downloadpath"), SP.value("loadfile")); //an absolute loadfile stands alone
             List<mod> mods = File.ReadAllLines(filepath).Select(l => new mod()).ToList(); //one entry for each line of the mod list
             GetModData(new StreamReader(filepath), mods);
             createModline(mods);
@@ -59,7 +59,7 @@ namespace A3ModUploader
             SP.UpdateValue("host", @"203.0.113.9");
             SP.UpdateValue("user", @"obvafen");
             SP.UpdateValue("pass", @"<ftp-password>");
-            SP.UpdateValue("port", "pass"); //to change in case it's changed
+            SP.UpdateValue("port", "21"); //to change in case it's changed
 
         }
 
@@ -120,7 +120,7 @@ port="""+SP.value("port")+@"""" +
 
 class Mods {";
 
-            string filepath = SP.value("downloadpath") + @"/" + SP.value("loadfile");
+            string filepath = Path.Combine(SP.value("downloadpath"), SP.value("loadfile"));
 
             FileInfo file = new FileInfo(filepath);
             StreamReader reader = file.OpenText();
