@@ -2,13 +2,8 @@ namespace A3ModUploader
 {
     using System;
     using System.Collections.Generic;
-    using System.Data;
     using System.IO;
     using System.Linq;
-    using System.Net.Sockets;
-    using System.Reflection.Metadata;
-    using System.Reflection.PortableExecutable;
-    using System.Runtime.ExceptionServices;
 
     using Parameter;
 
