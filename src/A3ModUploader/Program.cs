@@ -105,7 +105,7 @@ namespace A3ModUploader
         
         public static void createModline(List<mod> mods)
         {
-            StreamWriter writer = new StreamWriter(@""+SP.value("downloadpath")+@"/"+SP.value("conffile"));
+            StreamWriter writer = new StreamWriter(SP.value("downloadpath")+@"/"+SP.value("conffile"));
 
             var data = @"host="""+SP.value("host")+@"""
 dir="".""
@@ -188,7 +188,7 @@ class Mods {";
                 }
 
                 Console.WriteLine("Uploading your files to " + fc.host + @"/" + t + ".");
-                var filelist1 = GetAllFtpFiles(@"" + fc.basedir + @"/" + t + "", ref fc);
+                var filelist1 = GetAllFtpFiles(fc.basedir + @"/" + t, ref fc);
 
                 for (int j = 0; j < filelist1.Count; j++)
                 {
